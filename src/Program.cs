@@ -226,8 +226,8 @@ namespace hspsmart_dotnet
 
             Console.WriteLine();
             Console.WriteLine(" -- SMART attributes -- ");
-            int[] att; int[] cur; int[] wor; int[] thr; int[] ven; long[] raw;
-            int ret = smart.GetSmartInfo(i, out att, out cur, out wor, out thr, out ven, out raw);
+            int[] att; int[] flag; int[] cur; int[] wor; int[] thr; long[] raw;
+            int ret = smart.GetSmartInfo(i, out att, out flag, out cur, out wor, out thr, out raw);
             // The attribute table is printed only when GetSmartInfo returns 0; any other value is
             // shown as-is and the arrays are not touched.
             if (ret == 0)
@@ -242,7 +242,7 @@ namespace hspsmart_dotnet
                     // that column order: ID and flag in hex, current, worst and threshold as
                     // widths of three, raw right-aligned in fifteen.
                     Console.WriteLine(" {0:X02}  {1:X04}  {2,3} {3,3} {4,3}   {5,15}",
-                        att[k], cur[k], wor[k], thr[k], ven[k], raw[k]);
+                        att[k], flag[k], cur[k], wor[k], thr[k], raw[k]);
                 }
             }
             else
