@@ -42,8 +42,7 @@ namespace hspsmart_dotnet
                 {
                     if (arg == "--elevate")
                     {
-                        string joined = string.Join(" ", args);
-                        CHspSmartDotNet.ShellExecuteExAdminW(joined);
+                        CHspSmartDotNet.ShellExecuteExAdminW(string.Join(" ", args));
                         return 0;
                     }
                 }
